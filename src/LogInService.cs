@@ -76,10 +76,10 @@ namespace PeldaLin.IEDP.LoginService
                 
                 if (!string.IsNullOrEmpty(match.Value))
                 {
-                    this.menucaption = match.Value;
+                    this.shortcut = match.Value;
                     try
                     {
-                        this.shortcut = shortcutformenuitem.Substring(0, shortcutformenuitem.Length - this.menucaption.Length);
+                        this.menucaption = shortcutformenuitem.Substring(0, shortcutformenuitem.Length - this.shortcut.Length);
                     }
                     catch (Exception ex)
                     {
@@ -325,7 +325,7 @@ namespace PeldaLin.IEDP.LoginService
 
                     bool isdispinavbar = ((int)row["isdispinnavbar"] == 1);
 
-                    string iconpath = imagePath + Path.DirectorySeparatorChar + row["ModuleName"].ToString();
+                    string iconpath = imagePath + Path.DirectorySeparatorChar + row["ModuleName"].ToString() + ".ico";
 
 
                     m = new Module(row["ModuleCode"].ToString().Trim(), 
