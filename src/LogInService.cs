@@ -360,6 +360,7 @@ namespace PeldaLin.IEDP.LoginService
             }
             catch (Exception e)
             {
+                throw;
             }
             return modulelist;
         }
@@ -448,8 +449,10 @@ namespace PeldaLin.IEDP.LoginService
         {
             byte[] bytes = new byte[8];
 
-            RNGCryptoServiceProvider provider = new RNGCryptoServiceProvider();
-            provider.GetBytes(bytes);
+            using (RNGCryptoServiceProvider provider = new RNGCryptoServiceProvider())
+            {
+                provider.GetBytes(bytes);
+            }
             return Convert.ToBase64String(bytes);
         }
 
