@@ -172,7 +172,7 @@ namespace PeldaLin.IEDP.LoginService
                 Assembly asb = Assembly.LoadFrom(pulgpath);
                 if (args == "")
                 {
-                    frmwithplug = (Form)(asb.CreateInstance(classname));
+                    frmwithplug = (Form)asb.CreateInstance(classname);
                 }
                 else
                 {
@@ -314,7 +314,7 @@ namespace PeldaLin.IEDP.LoginService
             try
             {
                 DataTable dt = Singleton<DataProviderService>.Instance.GetTable(sql1);
-                string imagePath = Singleton<PeldaLin.IEDP.AppConfigService.ApplicationCfg>.Instance.GetValue("ModuleIconFilePath");
+                string imagePath = Singleton<ApplicationCfg>.Instance.GetValue("ModuleIconFilePath");
                 if (!Directory.Exists(imagePath))
                 {
                     imagePath = Application.StartupPath + "\\..\\Icons";
@@ -391,7 +391,7 @@ namespace PeldaLin.IEDP.LoginService
             int id = this.GetUserID(CurrentUser.UserName, CurrentUser.PassWord);
             string sql = "select IEDP_Roles.RoleName from IEDP_Roles,IEDP_UserRole " +
                 "where IEDP_UserRole.UserID=" + id.ToString() + " and IEDP_Roles.ID=IEDP_UserRole.RoleID";
-            DataTable table = Singleton<PeldaLin.IEDP.DataProveder.Service.DataProviderService>.Instance.GetTable(sql);
+            DataTable table = Singleton<DataProviderService>.Instance.GetTable(sql);
 
             if ((table.Rows.Count > 0) && (table.Rows[0]["RoleName"] != DBNull.Value))
             {
@@ -436,9 +436,7 @@ namespace PeldaLin.IEDP.LoginService
         #region 加密方法
         public string Encrypt(string cleanString, string salt)
         {
-            string encoding = "unicode";
-            Encoding encoder = System.Text.Encoding.GetEncoding(encoding);
-            byte[] buffer = encoder.GetBytes(salt.ToLower().Trim() + cleanString);
+            byte[] buffer = Encoding.Unicode.GetBytes(salt.ToLower().Trim() + cleanString);
             byte[] hash = ((HashAlgorithm)CryptoConfig.CreateFromName("MD5")).ComputeHash(buffer);
             return BitConverter.ToString(hash);
         }
@@ -460,7 +458,7 @@ namespace PeldaLin.IEDP.LoginService
     }
 
     #region 上一次登录用户
-    public class LoginSection : System.Configuration.ConfigurationSection
+    public class LoginSection : ConfigurationSection
     {
         [ConfigurationPropertyAttribute("LastLoginUser")]
         public string LastLoginUser
@@ -488,7 +486,7 @@ namespace PeldaLin.IEDP.LoginService
             get { return (string)base["FPClientID"]; }
         }
         /// <summary>
-        /// 是否缺省打印 是否缺省打印
+        /// 是否缺省打印
         /// </summary>
         [ConfigurationPropertyAttribute("SYGZSFQZDY")]
         public bool SYGZSFQZDY
