@@ -81,7 +81,7 @@ namespace PeldaLin.IEDP.LoginService
                     {
                         this.menucaption = shortcutformenuitem.Substring(0, shortcutformenuitem.Length - this.shortcut.Length);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         
                     }
@@ -91,7 +91,7 @@ namespace PeldaLin.IEDP.LoginService
             {
                 this.icon = Image.FromFile(iconpath);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
             }
@@ -182,7 +182,7 @@ namespace PeldaLin.IEDP.LoginService
 
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                  MessageDialog.Show(1010201);
                  return null;
@@ -358,7 +358,7 @@ namespace PeldaLin.IEDP.LoginService
                     modulelist.Add(m);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 throw;
             }
