@@ -311,56 +311,49 @@ namespace PeldaLin.IEDP.LoginService
 
             sql1 += "order by redenorder";
 
-            try
+            DataTable dt = Singleton<DataProviderService>.Instance.GetTable(sql1);
+            string imagePath = Singleton<ApplicationCfg>.Instance.GetValue("ModuleIconFilePath");
+            if (!Directory.Exists(imagePath))
             {
-                DataTable dt = Singleton<DataProviderService>.Instance.GetTable(sql1);
-                string imagePath = Singleton<ApplicationCfg>.Instance.GetValue("ModuleIconFilePath");
-                if (!Directory.Exists(imagePath))
-                {
-                    imagePath = Application.StartupPath + "\\..\\Icons";
-                }
-
-                foreach (DataRow row in dt.Rows)
-                {
-
-                    bool isdispinavbar = ((int)row["isdispinnavbar"] == 1);
-
-                    string iconpath = imagePath + Path.DirectorySeparatorChar + row["ModuleName"].ToString() + ".ico";
-
-
-                    m = new Module(row["ModuleCode"].ToString().Trim(), 
-                        row["ModuleName"].ToString(), iconpath, 
-                        row["CataGuid"].ToString(),isdispinavbar,
-                        row["shortcutformenuitem"].ToString());
-
-                    string sql2 = "select modulecode,modulename,CataGuid,isdispinnavbar,shortcutformenuitem " +
-                     "from iedp_modules where modulecode in( ";
-                    sql2 += "select distinct modulecode from iedp_rolemodule ";
-                    sql2 += "where RoleID in (select roleid from IEDP_UserRole where userid =(select id from iedp_users where userName='" + QuoteSql(user.UserName) + "'))) ";
-                    sql2 += "and islastlevel=1 and parentcode = '" + m.ModuleID + "' and TaxType='" + taxtype + "' order by redenorder";
-
-                    DataTable dtsm = Singleton<DataProviderService>.Instance.GetTable(sql2);
-
-                    foreach (DataRow rowsm in dtsm.Rows)
-                    {
-                        isdispinavbar = ((int)rowsm["isdispinnavbar"] == 1);
-
-                        iconpath = imagePath + Path.DirectorySeparatorChar + rowsm["ModuleName"].ToString() + ".ico";
-                        Module subm = new Module(rowsm["ModuleCode"].ToString().Trim(),
-                       rowsm["ModuleName"].ToString(), iconpath,
-                       rowsm["CataGuid"].ToString(), isdispinavbar,
-                       rowsm["shortcutformenuitem"].ToString());
-
-
-                        m.SubModule.Add(subm);
-                    }
-
-                    modulelist.Add(m);
-                }
+                imagePath = Application.StartupPath + "\\..\\Icons";
             }
-            catch (Exception)
+
+            foreach (DataRow row in dt.Rows)
             {
-                throw;
+
+                bool isdispinavbar = ((int)row["isdispinnavbar"] == 1);
+
+                string iconpath = imagePath + Path.DirectorySeparatorChar + row["ModuleName"].ToString() + ".ico";
+
+
+                m = new Module(row["ModuleCode"].ToString().Trim(), 
+                    row["ModuleName"].ToString(), iconpath, 
+                    row["CataGuid"].ToString(),isdispinavbar,
+                    row["shortcutformenuitem"].ToString());
+
+                string sql2 = "select modulecode,modulename,CataGuid,isdispinnavbar,shortcutformenuitem " +
+                 "from iedp_modules where modulecode in( ";
+                sql2 += "select distinct modulecode from iedp_rolemodule ";
+                sql2 += "where RoleID in (select roleid from IEDP_UserRole where userid =(select id from iedp_users where userName='" + QuoteSql(user.UserName) + "'))) ";
+                sql2 += "and islastlevel=1 and parentcode = '" + m.ModuleID + "' and TaxType='" + taxtype + "' order by redenorder";
+
+                DataTable dtsm = Singleton<DataProviderService>.Instance.GetTable(sql2);
+
+                foreach (DataRow rowsm in dtsm.Rows)
+                {
+                    isdispinavbar = ((int)rowsm["isdispinnavbar"] == 1);
+
+                    iconpath = imagePath + Path.DirectorySeparatorChar + rowsm["ModuleName"].ToString() + ".ico";
+                    Module subm = new Module(rowsm["ModuleCode"].ToString().Trim(),
+                   rowsm["ModuleName"].ToString(), iconpath,
+                   rowsm["CataGuid"].ToString(), isdispinavbar,
+                   rowsm["shortcutformenuitem"].ToString());
+
+
+                    m.SubModule.Add(subm);
+                }
+
+                modulelist.Add(m);
             }
             return modulelist;
         }
